@@ -55,7 +55,7 @@ namespace Gardatra.Web.PDWS
                     {
                         PDWSLogger.AddInvokeLogEntry("GetPackageList", transactionId, 
                             string.Format("RecordCount = 0 (Recipient : {0}, Sender : {1}, PackageType : {2})", recipientId, senderId, packageType));
-                        return ret;
+                        continue;
                     }
                 
                     foreach (PackageListDataSet.PackageListRow row in ds.PackageList)
@@ -141,7 +141,7 @@ namespace Gardatra.Web.PDWS
                     {
                         PDWSLogger.AddInvokeLogEntry("GetPackageListArchive", transactionId,
                             string.Format("RecordCount = 0 (Recipient : {0}, Sender : {1}, PackageType : {2})", recipientId, senderId, packageType));
-                        return ret;
+                        continue;
                     }
 
                     foreach (PackageListDataSet.PackageListArchiveRow row in ds.PackageListArchive)
@@ -434,7 +434,7 @@ sqlCmdText = @"
                         UploadDate, RecipientId, SenderId, 
                         PackageId, PackageType, PackageVersion, 
                         Description, Base64Package, Base64PdfImage, 
-                        UploadDate, TransactionId
+                        @ReceiveDate, TransactionId
                     FROM PackageList
                     WHERE Id = @Id AND PackageId = @PackageId AND RecipientId = @RecipientId AND SenderId = @SenderId";
 
@@ -442,6 +442,7 @@ sqlCmdText = @"
                     cmd.Parameters.AddWithValue("@PackageId", packageId);
                     cmd.Parameters.AddWithValue("@RecipientId", recipientId);
                     cmd.Parameters.AddWithValue("@SenderId", senderId);
+                    cmd.Parameters.AddWithValue("@ReceiveDate", DateTime.Now);
 
                     int result = cmd.ExecuteNonQuery();
                     if (result == 0)
