@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="PackageDispatcher.asmx.cs" Class="Gardatra.Web.PDWS.PackageDispatcher" %>
