@@ -1,9 +1,9 @@
 // A stand-in for SQL Server, not SQL Server. It listens for TDS on 127.0.0.1 so that Mono's own
-// System.Data.SqlClient can talk to it unchanged (no TLS, any login), and runs each SQL batch and
-// each sp_executesql call on SQLite: one file per catalog named at login, a new file getting the
-// schema. It rewrites only the T-SQL forms the project's SQL uses (TOP n, IDENTITY,
-// nvarchar(max), sys.tables). Datetimes are stored as OLE Automation dates (REAL), so a datetime
-// still reads as one when it comes out of an expression such as MIN().
+// System.Data.SqlClient can talk to it unchanged (no TLS, any login), and runs each SQL batch,
+// each sp_executesql call and each transaction request on SQLite: one file per catalog named at
+// login, a new file getting the schema. It rewrites only the T-SQL forms the project's SQL uses
+// (TOP n, IDENTITY, nvarchar(max), sys.tables). Datetimes are stored as OLE Automation dates
+// (REAL), so a datetime still reads as one when it comes out of an expression such as MIN().
 // Usage: SqlServer <port> <data folder> <schema.sql>
 using System.Globalization;
 using System.Net;
@@ -49,6 +49,7 @@ class Session(Stream stream, string folder, string schemaFile)
                         Execute(Encoding.Unicode.GetString(data, start, data.Length - start), [], false);
                         break;
                     case 0x03: Rpc(data); break;
+                    case 0x0E: Transaction(data); break;
                     case 0x06: Done(0xFD, 0x20, 0, 0); break;
                     default: Done(0xFD, 0, 0, 0); break;
                 }
@@ -61,6 +62,10 @@ class Session(Stream stream, string folder, string schemaFile)
         finally
         {
             db?.Dispose();
+            if (Monitor.IsEntered(Gate))
+            {
+                Monitor.Exit(Gate);
+            }
             stream.Dispose();
         }
     }
@@ -156,6 +161,27 @@ class Session(Stream stream, string folder, string schemaFile)
         }
         // The first two are sp_executesql's statement and parameter declarations.
         Execute((string)parameters[0].Item2, parameters.Skip(2).ToList(), true);
+    }
+
+    // A transaction manager request: 5 begins a transaction, 7 commits it, 8 rolls it back. The
+    // reply names the change and the transaction (always 1: a session has one at a time). A
+    // session keeps the gate from begin to end, so other sessions wait instead of finding SQLite
+    // busy.
+    void Transaction(byte[] data)
+    {
+        int request = BitConverter.ToUInt16(data, BitConverter.ToInt32(data, 0));
+        byte[] descriptor = [1, 0, 0, 0, 0, 0, 0, 0];
+        w.Write([0xE3, 11, 0, (byte)(request == 5 ? 8 : request == 7 ? 9 : 10)]);
+        w.Write(request == 5 ? [8, .. descriptor, 0] : [0, 8, .. descriptor]);
+        if (request == 5)
+        {
+            Monitor.Enter(Gate);
+        }
+        Execute(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", [], false);
+        if (request != 5 && Monitor.IsEntered(Gate))
+        {
+            Monitor.Exit(Gate);
+        }
     }
 
     static object ReadValue(byte[] data, ref int p)
