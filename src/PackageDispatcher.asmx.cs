@@ -272,7 +272,7 @@ namespace Gardatra.Web.PDWS
             string base64PdfImage)
         {
             
-            bool ret = true;
+            bool ret = false;
             if (string.IsNullOrEmpty(base64Package))
             {
                 PDWSLogger.AddErrorLogEntry("SetPackage ", transactionId, "SetPackage invocation error, missing parameter base64Package");
@@ -281,6 +281,8 @@ namespace Gardatra.Web.PDWS
 
             SqlConnection sqlConn = PDWSConfig.Instance.GetConnection();
             sqlConn.Open();
+            // A replaced package is deleted only together with the insert of its successor.
+            SqlTransaction sqlTran = sqlConn.BeginTransaction();
             try
             {
                 // Overwriting of the PackageList record
@@ -292,6 +294,7 @@ namespace Gardatra.Web.PDWS
                 {
                     cmd.CommandText = sqlCmdText;
                     cmd.Connection = sqlConn;
+                    cmd.Transaction = sqlTran;
                     cmd.Parameters.AddWithValue("@PackageId", packageId);
                     object obj = cmd.ExecuteScalar();
                     if (obj is int)
@@ -308,6 +311,7 @@ namespace Gardatra.Web.PDWS
                     {
                         cmd.CommandText = sqlCmdText;
                         cmd.Connection = sqlConn;
+                        cmd.Transaction = sqlTran;
                         cmd.Parameters.AddWithValue("@PackageId", packageId);
                         cmd.ExecuteNonQuery();
                         sLogMessage = "Replaced package";
@@ -320,6 +324,7 @@ namespace Gardatra.Web.PDWS
                     {
                         cmd.CommandText = sqlCmdText;
                         cmd.Connection = sqlConn;
+                        cmd.Transaction = sqlTran;
                         cmd.Parameters.AddWithValue("@PackageId", packageId);
                         object obj = cmd.ExecuteScalar();
                         if (obj is int)
@@ -386,8 +391,10 @@ sqlCmdText = @"
                         cmd.Parameters.AddWithValue("@Base64PdfImage", base64PdfImage);
                     }
                     cmd.Parameters.AddWithValue("@TransactionId", transactionId);
+                    cmd.Transaction = sqlTran;
                     cmd.ExecuteNonQuery();
                 }
+                sqlTran.Commit();
                 ret = true;
 
 
@@ -395,10 +402,14 @@ sqlCmdText = @"
             }
             catch (Exception ex)
             {
+                // Rolls back first, so that the log entry, written on another connection, does not
+                // wait for this transaction's locks.
+                sqlTran.Dispose();
                 PDWSLogger.AddErrorLogEntry("SetPackage ", transactionId, " SetPackage error:\n" + ex.Message);
             }
             finally
             {
+                sqlTran.Dispose();
                 sqlConn.Close();
             }
             

@@ -132,6 +132,9 @@ namespace Gardatra.Web.PDWS.Tests
         public void SetPackage_ReplacesAPendingPackageAndRefusesAnArchivedOne()
         {
             SetOne();
+            // A replacement that can't be stored (no recipient) leaves the pending package as it was.
+            Assert.False(service.SetPackage("T", null, sender, packageId, 1, 3, "again", "TkVX", null));
+            Assert.Equal(Body, Assert.Single(Pending()).Base64Package);
             Assert.True(service.SetPackage("T2", recipient, sender, packageId, 1, 3, "again", "TkVX", null));
             Package replaced = Assert.Single(Pending());
             Assert.Equal("TkVX", replaced.Base64Package);
@@ -146,7 +149,7 @@ namespace Gardatra.Web.PDWS.Tests
         public void SetPackage_WithoutAPackage_StoresNothingAndLogsAnError()
         {
             string transactionId = NewId("T");
-            service.SetPackage(transactionId, recipient, sender, packageId, 1, 1, "empty", "", null);
+            Assert.False(service.SetPackage(transactionId, recipient, sender, packageId, 1, 1, "empty", "", null));
             Assert.Empty(Query("SELECT Id FROM PackageList WHERE PackageId = @p0", packageId));
             Assert.Equal(new object[] { false }, Query("SELECT Success FROM InterfaceLog WHERE TransactionId = @p0", transactionId));
         }
