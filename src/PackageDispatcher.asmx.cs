@@ -424,7 +424,7 @@ sqlCmdText = @"
             string recipientId,
             string senderId)
         {
-            bool ret = true;
+            bool ret = false;
             SqlConnection sqlConn = PDWSConfig.Instance.GetConnection();
             sqlConn.Open();
             try
@@ -497,7 +497,7 @@ sqlCmdText = @"
             string recipientId,
             string senderId)
         {
-            bool ret = true;
+            bool ret = false;
             SqlConnection sqlConn = PDWSConfig.Instance.GetConnection();
             sqlConn.Open();
             try

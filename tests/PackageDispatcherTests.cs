@@ -206,9 +206,9 @@ namespace Gardatra.Web.PDWS.Tests
         public void DeletePackage_WithAMismatch_DeletesNothing()
         {
             Package pending = SetOne();
-            service.DeletePackage("T", pending.Id, packageId, "other", sender);
-            service.DeletePackage("T", pending.Id, packageId, recipient, "other");
-            service.DeletePackage("T", pending.Id, "other", recipient, sender);
+            Assert.False(service.DeletePackage("T", pending.Id, packageId, "other", sender));
+            Assert.False(service.DeletePackage("T", pending.Id, packageId, recipient, "other"));
+            Assert.False(service.DeletePackage("T", pending.Id, "other", recipient, sender));
             Assert.Single(Pending());
         }
 
