@@ -95,6 +95,7 @@ namespace Gardatra.Web.PDWS
             catch (Exception ex)
             {
                 PDWSLogger.AddErrorLogEntry("GetPackageList", transactionId, ex);
+                throw;
             }
             finally
             {
@@ -182,6 +183,7 @@ namespace Gardatra.Web.PDWS
             catch (Exception ex)
             {
                 PDWSLogger.AddErrorLogEntry("GetPackageListArchive", transactionId, ex);
+                throw;
             }
             finally
             {
@@ -249,6 +251,7 @@ namespace Gardatra.Web.PDWS
             catch (Exception ex)
             {
                 PDWSLogger.AddErrorLogEntry("GetPackage", transactionId, ex);
+                throw;
             }
             finally
             {

@@ -95,7 +95,7 @@ namespace Gardatra.Web.PDWS.Tests
             Package pending = SetOne();
             Thread.Sleep(50);
             service.ArchivePackage("T", pending.Id, packageId, recipient, sender);
-            Package archived = Assert.Single(service.GetPackageListArchive("T", recipient, sender, "0", true, true).Packages);
+            Package archived = Assert.Single(service.GetPackageListArchive("T", recipient, sender, "3,1", true, true).Packages);
             Assert.Equal(packageId, archived.PackageId);
             Assert.Equal(Body, archived.Base64Package);
             Assert.True(archived.Received);
@@ -163,6 +163,8 @@ namespace Gardatra.Web.PDWS.Tests
             Assert.Equal(new[] { 2 }, Pending("2").Select(p => p.PackageType));
             Assert.Equal(new[] { 1, 2 }, Pending("1, 2,2").Select(p => p.PackageType));
             Assert.Equal(new[] { 2 }, Pending("3,2").Select(p => p.PackageType));
+            // A call that fails is an error for the caller, not an empty list.
+            Assert.ThrowsAny<Exception>(() => Pending(null));
         }
 
         [Fact]
