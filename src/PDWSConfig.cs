@@ -34,6 +34,7 @@ namespace Gardatra.Web.PDWS
 
         #region Private properties
         private static PDWSConfig PDWSconfig = null;
+        private static readonly object InstanceLock = new object();
         private PDWSConfig()
         {
 
@@ -41,19 +42,31 @@ namespace Gardatra.Web.PDWS
         #endregion
         /// <summary>
         /// The first access creates the object and runs Load; until Load returns, the fields read
-        /// by later steps are only those already assigned.
+        /// by later steps are only those already assigned. Other threads wait for Load, and a Load
+        /// that throws leaves no object behind, so the next access loads again.
         /// </summary>
         internal static PDWSConfig Instance
         {
             get
             {
-                if (PDWSconfig == null)
+                lock (InstanceLock)
                 {
-                    PDWSconfig = new PDWSConfig();
-                    // Load must run after the field is assigned, because Load,
-                    // GetLogConnectionString and DecodeLicense all read back through Instance or
-                    // PDWSconfig.
-                    Load();
+                    if (PDWSconfig == null)
+                    {
+                        PDWSconfig = new PDWSConfig();
+                        // Load must run after the field is assigned, because Load,
+                        // GetLogConnectionString and DecodeLicense all read back through Instance or
+                        // PDWSconfig.
+                        try
+                        {
+                            Load();
+                        }
+                        catch
+                        {
+                            PDWSconfig = null;
+                            throw;
+                        }
+                    }
                 }
 
                 return PDWSconfig;

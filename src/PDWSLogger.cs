@@ -5,18 +5,26 @@ namespace Gardatra.Web.PDWS
 {
     internal static class PDWSLogger
     {
+        private static readonly object LogFileLock = new object();
+
         #region Loggers
         /// <summary>
-        /// Appends one timestamped line to ErrorLogFile; any I/O failure reaches the caller.
+        /// Appends one timestamped line to ErrorLogFile, one writer at a time; any I/O failure
+        /// reaches the caller.
         /// </summary>
         internal static void CreateLog(string EventText)
         {
             EventText = DateTime.Now.ToString() + " =>\t\t" + EventText + Environment.NewLine;
-            using (StreamWriter SW = new StreamWriter(PDWSConfig.Instance.ErrorLogFile, true))
+            // Read before the lock: PDWSConfig.Load logs through here while it holds its own lock.
+            string LogFile = PDWSConfig.Instance.ErrorLogFile;
+            lock (LogFileLock)
             {
-                SW.WriteLine(EventText);
-                SW.Flush();
-                SW.Close();
+                using (StreamWriter SW = new StreamWriter(LogFile, true))
+                {
+                    SW.WriteLine(EventText);
+                    SW.Flush();
+                    SW.Close();
+                }
             }
         }
 

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Gardatra.Web.PDWS.Tests
@@ -71,6 +75,41 @@ namespace Gardatra.Web.PDWS.Tests
             Assert.Equal("PDWS", config.LogCatalog);
             Assert.Equal(DateTime.Today.AddMonths(2), config.LicenseExpiry);
             Assert.True(config.Licensed);
+        }
+
+        [Fact]
+        public void Start_AfterALoadThatFailed_LoadsAgain()
+        {
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            string logDatabase = PDWSUtil.BuildConnectionString(settings["LogServer"], settings["LogCatalog"], 0);
+            void RenameLogTable(string from, string to)
+            {
+                using (SqlConnection connection = new SqlConnection(logDatabase))
+                using (SqlCommand command = new SqlCommand("ALTER TABLE " + from + " RENAME TO " + to, connection))
+                {
+                    connection.Open();
+                    command.ExecuteNonQuery();
+                }
+            }
+
+            // Without InterfaceLog (the stand-in runs SQLite's ALTER TABLE), the trial can't be dated.
+            RenameLogTable("InterfaceLog", "InterfaceLogAway");
+            typeof(PDWSConfig).GetField("PDWSconfig", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                Assert.Throws<SqlException>(() => PDWSConfig.Instance);
+            }
+            finally
+            {
+                RenameLogTable("InterfaceLogAway", "InterfaceLog");
+            }
+            Assert.True(PDWSConfig.Instance.Licensed);
+        }
+
+        [Fact]
+        public void ErrorLogFile_TakesEntriesFromConcurrentCalls()
+        {
+            Parallel.For(0, 100, i => PDWSLogger.CreateLog("concurrent entry " + i));
         }
 
         [Fact]
