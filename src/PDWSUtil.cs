@@ -70,17 +70,22 @@ namespace Gardatra.Web.PDWS
                 command.Parameters.Add("@TransactionDate", SqlDbType.DateTime);
                 command.Parameters["@TransactionDate"].Value = TransactionDate;
 
-                object result = command.ExecuteScalar();
-                // No matching tax year gives null; with overlapping periods, TOP 1 picks any one
-                // of them.
-                if (result is int)
+                try
                 {
-                    Id = (int)result;
+                    object result = command.ExecuteScalar();
+                    // No matching tax year gives null; with overlapping periods, TOP 1 picks any one
+                    // of them.
+                    if (result is int)
+                    {
+                        Id = (int)result;
+                    }
                 }
-
-                if (mustCloseWorkConnection)
+                finally
                 {
-                    command.Connection.Close();
+                    if (mustCloseWorkConnection)
+                    {
+                        command.Connection.Close();
+                    }
                 }
             }
             return Id;
@@ -157,6 +162,12 @@ namespace Gardatra.Web.PDWS
                             }
                             myReader.Close();
                         }
+                    }
+
+                    // No avatar or table-type row: nothing to look up, and Id stays 0.
+                    if (string.IsNullOrWhiteSpace(AvatarTableTypeName))
+                    {
+                        return Id;
                     }
 
                     // The table name comes from data, so "]" is doubled to keep it inside the
