@@ -302,8 +302,7 @@ namespace Gardatra.Web.PDWS
                     object obj = cmd.ExecuteScalar();
                     if (obj is int)
                     {
-                        int allReady = (int)obj;
-                        allReadyExistsId = allReady;
+                        allReadyExistsId = (int)obj;
                     }
                 }
 
@@ -332,8 +331,7 @@ namespace Gardatra.Web.PDWS
                         object obj = cmd.ExecuteScalar();
                         if (obj is int)
                         {
-                            int allReady = (int)obj;
-                            allReadyExistsId = allReady;
+                            allReadyExistsId = (int)obj;
                         }
                     }
 
@@ -345,10 +343,6 @@ namespace Gardatra.Web.PDWS
                 }
 
                 // PackageList Insert
-                PackageListDataSetTableAdapters.PackageListTableAdapter adapter =
-                    new PackageListDataSetTableAdapters.PackageListTableAdapter();
-                adapter.Connection = sqlConn;
-
 sqlCmdText = @"
                             INSERT INTO [PackageList] 
                                 ( [UploadDate]
