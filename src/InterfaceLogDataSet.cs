@@ -4,13 +4,6 @@ using System.Data.SqlClient;
 
 namespace Gardatra.Web.PDWS
 {
-    /// <summary>
-    /// The InterfaceLog data set; PDWSLogger writes through its table adapter only.
-    /// </summary>
-    public class InterfaceLogDataSet : DataSet
-    {
-    }
-
     namespace InterfaceLogDataSetTableAdapters
     {
         public class InterfaceLogTableAdapter

@@ -52,7 +52,6 @@ namespace Gardatra.Web.PDWS
         internal static SqlConnection GetLogConnection()
         {
             SqlConnection Connection = new SqlConnection();
-            SqlConnectionStringBuilder connStrBuilder = new SqlConnectionStringBuilder();
             Connection.ConnectionString = GetLogConnectionString();
             return Connection;
         }
@@ -89,7 +88,6 @@ namespace Gardatra.Web.PDWS
             {
                 using (SqlConnection conn = GetLogConnection())
                 {
-                    InterfaceLogDataSet InterfaceLog = new InterfaceLogDataSet();
                     InterfaceLogDataSetTableAdapters.InterfaceLogTableAdapter InterfaceLogTA = new InterfaceLogDataSetTableAdapters.InterfaceLogTableAdapter();
                     InterfaceLogTA.Connection = conn;
                     // Failures are written to the file, not thrown, so logging never breaks the
@@ -117,7 +115,6 @@ namespace Gardatra.Web.PDWS
             {
                 using (SqlConnection conn = GetLogConnection())
                 {
-                    InterfaceLogDataSet InterfaceLog = new InterfaceLogDataSet();
                     InterfaceLogDataSetTableAdapters.InterfaceLogTableAdapter InterfaceLogTA = new InterfaceLogDataSetTableAdapters.InterfaceLogTableAdapter();
                     InterfaceLogTA.Connection = conn;
                     InterfaceLogTA.Insert(DateTime.Now, AFunctionName, ATransactionId, null, null, AMessage, true);
@@ -154,7 +151,6 @@ namespace Gardatra.Web.PDWS
         {
             try
             {
-                InterfaceLogDataSet InterfaceLog = new InterfaceLogDataSet();
                 InterfaceLogDataSetTableAdapters.InterfaceLogTableAdapter InterfaceLogTA = new InterfaceLogDataSetTableAdapters.InterfaceLogTableAdapter();
                 InterfaceLogTA.Connection = connection;
                 if (transaction != null)
